@@ -8,7 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using SoltaDex.Services.Http;
+using Launcher_updater.Services.Http;
 using Ae.Dns.Protocol;
 using Ae.Dns.Protocol.Enums;
 using System.Net.Http;

@@ -33,11 +33,11 @@ namespace SoltaDex
 
                 // Отдельный вызов инициализации URL
                 // Separate call to initialize URLs
-                _ = InitializeUrlsAsync();
+                var initializeUrls = InitializeUrlsAsync();
 
                 // Загрузка настроек лаунчера из файла json в окно
                 // Loading launcher settings from a json file into a window
-                LoadSetting(App.URL_SETTINGS_JSON);
+                initializeUrls.ContinueWith(t => LoadSetting(App.URL_SETTINGS_JSON), System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
 
                 // Проверяем и обновляем обновлятор, если доступно обновление
                 // Check and update the updater if an update is available

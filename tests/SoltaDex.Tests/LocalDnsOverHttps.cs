@@ -32,7 +32,7 @@ namespace SoltaDex.Tests
             Records.Add(new TextResourceRecord(new Domain(domain), CharacterString.FromString(text), TimeSpan.Zero));
         }
 
-        public static int FreePort()
+        private static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

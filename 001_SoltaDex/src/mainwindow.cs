@@ -321,6 +321,7 @@ namespace SoltaDex
                 {
                     gtaKey.SetValue("Radar", CurrentPresetRadar);
                 }
+                gtaKey.Close();
 
             }
             catch (Exception ex)
@@ -1124,6 +1125,8 @@ namespace SoltaDex
                     }
                     if (!downloadStatus)
                     {
+                        startGame.IsEnabled = true;
+                        settings.IsEnabled = true;
                         return;
                     }
                     fileUrls.Clear();
@@ -1200,7 +1203,7 @@ namespace SoltaDex
 
                                         // Обновляем прогресс
                                         // Updating progress
-                                        int progress = (int)((float)totalBytesRead / response.Content.Headers.ContentLength.Value * 100);
+                                        int progress = (int)((float)totalBytesRead / (response.Content.Headers.ContentLength ?? totalBytesRead) * 100);
                                         downloadProgressBar.Value = progress;
                                         infoProcent.Text = $"{progress}%";
 
@@ -1366,6 +1369,8 @@ namespace SoltaDex
                     {
                         info.Text = "Ошибка #024, обратитесь в тех.поддержку!";
                         App.LogsWriter($"Ошибка в StartGame: файл solvilor_gta.exe или samp.dll не найден");
+                        startGame.IsEnabled = true;
+                        settings.IsEnabled = true;
                     }
                 }
                 catch (Exception ex)
@@ -1373,6 +1378,8 @@ namespace SoltaDex
                     Sentry.SentrySdk.CaptureException(ex);
                     info.Text = "Ошибка #025, обратитесь в тех.поддержку!";
                     App.LogsWriter($"Ошибка в StartGame: {ex}");
+                    startGame.IsEnabled = true;
+                    settings.IsEnabled = true;
                 }
             });
         }

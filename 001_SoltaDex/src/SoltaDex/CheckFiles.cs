@@ -272,7 +272,7 @@ namespace SoltaDex
                         if (savedFileHash == null && whiteListFile == null)
                         {
                             // Проверяем, может ли файл лежать в папке с исключениями
-                            bool inNotDeleteFolder = Path.GetDirectoryName(currentFileHash.FileName)?.EndsWith($"{Path.DirectorySeparatorChar}enbseries") ?? false;
+                            bool inNotDeleteFolder = Path.GetDirectoryName(currentFileHash.FileName)?.Split(Path.DirectorySeparatorChar).Contains("enbseries") ?? false;
                             // ИЛИ если расширение файла в списке исключений
                             bool isNotDeleted = NotDeleteExtensionFile.Contains(Path.GetExtension(currentFileHash.FileName).ToLower());
                             

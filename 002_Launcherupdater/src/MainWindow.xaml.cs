@@ -418,6 +418,7 @@ namespace Launcher_updater
             {
                 SentrySdk.CaptureException(ex);
                 App.LogsWriter("Ошибка при скачивании лаунчера: " + ex);
+                StartLauncher(AppDomain.CurrentDomain.BaseDirectory);
             }
         }
         
@@ -689,6 +690,7 @@ namespace Launcher_updater
             catch (Exception ex) {
                 SentrySdk.CaptureException(ex);
                 App.LogsWriter("Ошибка при запуске лаунчера: " + ex);
+                Application.Current.Shutdown();
             }
         }
 

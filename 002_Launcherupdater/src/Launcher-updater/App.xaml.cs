@@ -48,6 +48,21 @@ namespace Launcher_updater
 
             this.DispatcherUnhandledException += App_DispatcherUnhandledException;
 
+            // Отладочное сообщение для проверки лог-файла при запуске
+            try
+            {
+                // Очищаем лог-файл при запуске приложения для новой сессии
+                System.IO.File.WriteAllText(LOG_FILE_NAME, string.Empty);
+                LogsWriter("=== Новая сессия запущена ===");
+                Version version = Assembly.GetExecutingAssembly().GetName().Version;
+                LogsWriter($"Версия обновлятора: {version}");
+                LogsWriter($"Операционная система: {Environment.OSVersion}");
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Не удалось очистить лог-файл: " + ex.Message);
+            }
+
             // Пытаемся получить DSN из DNS
             InitializeSentryDsn();
 
@@ -77,21 +92,6 @@ namespace Launcher_updater
                 scope.AddAttachment(LOG_FILE_NAME, AttachmentType.Default, "text/plain");
                 scope.User = SENTRY_USER;
             });
-
-            // Отладочное сообщение для проверки лог-файла при запуске
-            try
-            {
-                // Очищаем лог-файл при запуске приложения для новой сессии
-                System.IO.File.WriteAllText(LOG_FILE_NAME, string.Empty);
-                LogsWriter("=== Новая сессия запущена ===");
-                Version version = Assembly.GetExecutingAssembly().GetName().Version;
-                LogsWriter($"Версия обновлятора: {version}");
-                LogsWriter($"Операционная система: {Environment.OSVersion}");
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine("Не удалось очистить лог-файл: " + ex.Message);
-            }
         }
 
         private void InitializeSentryDsn()

@@ -1,4 +1,3 @@
-using SoltaDex;
 using System;
 using System.Collections.Generic;
 using System.IO;

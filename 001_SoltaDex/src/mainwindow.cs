@@ -27,8 +27,8 @@ namespace SoltaDex
 {
     public partial class MainWindow : Window
     {
-        private DispatcherTimer TimerCkeckGame;
-        public DiscordRpcClient DiscrodClient;
+        private DispatcherTimer TimerCheckGame;
+        public DiscordRpcClient DiscordClient;
 
         //Файлы для дозагрузки: путь файла и каталог назначения
         //Files to download: file path and target directory
@@ -135,20 +135,20 @@ namespace SoltaDex
             {
                 try
                 {
-                    DiscrodClient = new DiscordRpcClient("YOUR_DISCORD_APP_ID");
+                    DiscordClient = new DiscordRpcClient("YOUR_DISCORD_APP_ID");
 
-                    DiscrodClient.Logger = new DiscordRPC.Logging.ConsoleLogger() { Level = DiscordRPC.Logging.LogLevel.Warning };
-                    DiscrodClient.OnReady += (sender, e) =>
+                    DiscordClient.Logger = new DiscordRPC.Logging.ConsoleLogger() { Level = DiscordRPC.Logging.LogLevel.Warning };
+                    DiscordClient.OnReady += (sender, e) =>
                     {
                         App.LogsWriter($"Получен пользователь Discrod: {e.User.Username}");
                     };
-                    DiscrodClient.OnPresenceUpdate += (sender, e) =>
+                    DiscordClient.OnPresenceUpdate += (sender, e) =>
                     {
                         App.LogsWriter($"Получено обновление! {e.Presence}");
                     };
-                    DiscrodClient.Initialize();
+                    DiscordClient.Initialize();
 
-                    DiscrodClient.SetPresence(new RichPresence()
+                    DiscordClient.SetPresence(new RichPresence()
                     {
                         Details = "Играет",
                         State = nick.Text,
@@ -528,14 +528,14 @@ namespace SoltaDex
                 try
                 {
                     string exeDir = AppDomain.CurrentDomain.BaseDirectory;
-                    string gta_sa_sts = System.IO.Path.Combine(exeDir, "resources\\game\\");
-                    string[] filesToDelete = new string[] { "effects.fxp", "effectsPC.txd", "particle.txd" };
+                    string gta_sa = System.IO.Path.Combine(exeDir, "resources\\game\\");
+                    string[] filesToCopy = new string[] { "effects.fxp", "effectsPC.txd", "particle.txd" };
                     string statusLoadGraphicsSetting = CheckedEffect == true ? "OFF" : "ON";
-                    foreach (var fileName in filesToDelete)
+                    foreach (var fileName in filesToCopy)
                     {
-                        if (File.Exists(System.IO.Path.Combine(gta_sa_sts, $"solvilor\\launchfunc\\{statusLoadGraphicsSetting}\\{fileName}")))
+                        if (File.Exists(System.IO.Path.Combine(gta_sa, $"solvilor\\launchfunc\\{statusLoadGraphicsSetting}\\{fileName}")))
                         {
-                            File.Copy(System.IO.Path.Combine(gta_sa_sts, $"solvilor\\launchfunc\\{statusLoadGraphicsSetting}\\{fileName}"), System.IO.Path.Combine(gta_sa_sts, $"models\\{fileName}"), true);
+                            File.Copy(System.IO.Path.Combine(gta_sa, $"solvilor\\launchfunc\\{statusLoadGraphicsSetting}\\{fileName}"), System.IO.Path.Combine(gta_sa, $"models\\{fileName}"), true);
                         }
                     }
                 }
@@ -559,14 +559,14 @@ namespace SoltaDex
                 try
                 {
                     string exeDir = AppDomain.CurrentDomain.BaseDirectory;
-                    string gta_sa_sts = System.IO.Path.Combine(exeDir, "resources\\game\\");
-                    string[] filesToDelete = new string[] { "default.dat" };
+                    string gta_sa = System.IO.Path.Combine(exeDir, "resources\\game\\");
+                    string[] filesToCopy = new string[] { "default.dat" };
                     string statusLoadLeavesSetting = CheckedLeaves == true ? "OFF" : "ON";
-                    foreach (var fileName in filesToDelete)
+                    foreach (var fileName in filesToCopy)
                     {
-                        if (File.Exists(System.IO.Path.Combine(gta_sa_sts, $"solvilor\\launchfunc\\{statusLoadLeavesSetting}\\{fileName}")))
+                        if (File.Exists(System.IO.Path.Combine(gta_sa, $"solvilor\\launchfunc\\{statusLoadLeavesSetting}\\{fileName}")))
                         {
-                            File.Copy(System.IO.Path.Combine(gta_sa_sts, $"solvilor\\launchfunc\\{statusLoadLeavesSetting}\\{fileName}"), System.IO.Path.Combine(gta_sa_sts, $"solvilor\\{fileName}"), true);
+                            File.Copy(System.IO.Path.Combine(gta_sa, $"solvilor\\launchfunc\\{statusLoadLeavesSetting}\\{fileName}"), System.IO.Path.Combine(gta_sa, $"solvilor\\{fileName}"), true);
                         }
                     }
                 }
@@ -830,7 +830,7 @@ namespace SoltaDex
                     }
 
                     online.Inlines.OfType<System.Windows.Documents.Run>().ToArray()[0].Text = $"{data.Players}";
-                    DiscrodClient.UpdateDetails($"Играет ({data.Players} из {data.MaxPlayers})");
+                    DiscordClient.UpdateDetails($"Играет ({data.Players} из {data.MaxPlayers})");
                 }
                 catch (Exception ex)
                 {
@@ -1042,7 +1042,7 @@ namespace SoltaDex
                     startGameIcon.Source = new BitmapImage(new Uri("pack://application:,,,/Images/time.png"));
                     startGame.IsEnabled = false;
                     settings.IsEnabled = false;
-                    FindeGamesFile();
+                    CheckGameFiles();
                 }
                 catch (Exception ex)
                 {
@@ -1055,7 +1055,7 @@ namespace SoltaDex
 
         //Проверка файлов игры
         //Checking the game files
-        public async Task FindeGamesFile()
+        public async Task CheckGameFiles()
         {
             await SentryHelper.ExecuteInSpan("launcher.check_files", "file.validation", async span =>
             {
@@ -1086,7 +1086,7 @@ namespace SoltaDex
                 {
                     Sentry.SentrySdk.CaptureException(ex);
                     info.Text = "Ошибка #020, обратитесь в тех.поддержку!";
-                    App.LogsWriter($"Ошибка в FindeGamesFile: {ex}");
+                    App.LogsWriter($"Ошибка в CheckGameFiles: {ex}");
                 }
             });
         }
@@ -1101,15 +1101,15 @@ namespace SoltaDex
                 {
                     procentSpeed.Visibility = Visibility.Visible;
                     downloadFile.Visibility = Visibility.Visible;
-                    int tempFule = 0;
+                    int fileIndex = 0;
                     bool downloadStatus = false;
                     foreach (var urls in fileUrls)
                     {
-                        tempFule++;
+                        fileIndex++;
                         string fileName = urls.Key.TrimStart('\\', '/').Replace("\\", "/");
                         string fileUrl = App.URL_GAME_FILES.TrimEnd('/') + "/" + fileName + ".gz";
                         App.LogsWriter($"Загрузка файла: {fileName + ".gz"}");
-                        downloadStatus = await DownloadFileAsync(fileUrl, urls.Value, tempFule);
+                        downloadStatus = await DownloadFileAsync(fileUrl, urls.Value, fileIndex);
 
                         if (!downloadStatus)
                         {
@@ -1402,7 +1402,7 @@ namespace SoltaDex
 
         //Загрузка никнейма из реестра
         //Loading the nickname from the registry
-        public void SetDirGta()
+        public void LoadNickname()
         {
             try
             {
@@ -1446,7 +1446,7 @@ namespace SoltaDex
             {
                 Sentry.SentrySdk.CaptureException(ex);
                 info.Text = "Ошибка #027, обратитесь в тех.поддержку!";
-                App.LogsWriter($"Ошибка в SetDirGta: {ex}");
+                App.LogsWriter($"Ошибка в LoadNickname: {ex}");
             }
         }
 

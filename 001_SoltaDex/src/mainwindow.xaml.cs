@@ -21,7 +21,7 @@ namespace SoltaDex
             {
                 InitializeComponent(); // Инициализация основного компонента окна / Main window component initialization
                 
-                SetDirGta(); // Загрузка никнейма в окно / Loading the nickname into the window
+                LoadNickname(); // Загрузка никнейма в окно / Loading the nickname into the window
 
 
 
@@ -43,9 +43,9 @@ namespace SoltaDex
 
                 //Просмотр запущен ли игровой процесс
                 //View if the gaming process is running
-                TimerCkeckGame = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
-                TimerCkeckGame.Tick += new System.EventHandler(CheckProcess);
-                TimerCkeckGame.Start();
+                TimerCheckGame = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+                TimerCheckGame.Tick += new System.EventHandler(CheckProcess);
+                TimerCheckGame.Start();
 
                 //Инициализация Discord RPC
                 //Discord RPC Initialization

@@ -246,8 +246,6 @@ namespace SoltaDex
         {
             try
             {
-                string exeDir = AppDomain.CurrentDomain.BaseDirectory;
-
                 //Считывание и запись настроек в реестр
                 //Reading and recording settings in the registry
                 string gtaKeySub = $"{WindowsIdentity.GetCurrent().User.Value}\\Software\\SolviLor Launcher";
@@ -530,7 +528,7 @@ namespace SoltaDex
                     string exeDir = AppDomain.CurrentDomain.BaseDirectory;
                     string gta_sa = System.IO.Path.Combine(exeDir, "resources\\game\\");
                     string[] filesToCopy = new string[] { "effects.fxp", "effectsPC.txd", "particle.txd" };
-                    string statusLoadGraphicsSetting = CheckedEffect == true ? "OFF" : "ON";
+                    string statusLoadGraphicsSetting = CheckedEffect ? "OFF" : "ON";
                     foreach (var fileName in filesToCopy)
                     {
                         if (File.Exists(System.IO.Path.Combine(gta_sa, $"solvilor\\launchfunc\\{statusLoadGraphicsSetting}\\{fileName}")))
@@ -561,7 +559,7 @@ namespace SoltaDex
                     string exeDir = AppDomain.CurrentDomain.BaseDirectory;
                     string gta_sa = System.IO.Path.Combine(exeDir, "resources\\game\\");
                     string[] filesToCopy = new string[] { "default.dat" };
-                    string statusLoadLeavesSetting = CheckedLeaves == true ? "OFF" : "ON";
+                    string statusLoadLeavesSetting = CheckedLeaves ? "OFF" : "ON";
                     foreach (var fileName in filesToCopy)
                     {
                         if (File.Exists(System.IO.Path.Combine(gta_sa, $"solvilor\\launchfunc\\{statusLoadLeavesSetting}\\{fileName}")))
@@ -689,7 +687,6 @@ namespace SoltaDex
 
                 try
                 {
-                    string[] filesToDelete = new string[] { "radar.asi", "hud.txd" };
                     string exeDir = AppDomain.CurrentDomain.BaseDirectory;
                     string gta_sa = System.IO.Path.Combine(exeDir, "resources\\game\\");
                     switch (preset)
@@ -1406,8 +1403,6 @@ namespace SoltaDex
         {
             try
             {
-                string exeDir = AppDomain.CurrentDomain.BaseDirectory;
-
                 //Анализ реестра на наличие никнейма пользователя
                 //Analysis of the registry for the presence of the user's nickname
                 string gtaUserRegKeyName = $"{WindowsIdentity.GetCurrent().User.Value}\\Software\\SAMP";
@@ -1460,11 +1455,11 @@ namespace SoltaDex
                 
                 // Получаем основные URL из DNS записей
                 // Retrieving main URLs from DNS records
-                string settingsUrl = await App.ResolveDnsUrlAsync("url.settings");
-                string newsUrl = await App.ResolveDnsUrlAsync("url.news");
-                string gameFilesUrl = await App.ResolveDnsUrlAsync("url.game-files");
-                string hashesFileUrl = await App.ResolveDnsUrlAsync("url.hashes-file");
-                string whitelistUrl = await App.ResolveDnsUrlAsync("url.whitelist-file");
+                string settingsUrl = await App.ResolveDnsUrlAsync(App.SettingsDnsBaseDomain);
+                string newsUrl = await App.ResolveDnsUrlAsync(App.NewsUrlDnsBaseDomain);
+                string gameFilesUrl = await App.ResolveDnsUrlAsync(App.GameFilesUrlDnsBaseDomain);
+                string hashesFileUrl = await App.ResolveDnsUrlAsync(App.HashesFileUrlDnsBaseDomain);
+                string whitelistUrl = await App.ResolveDnsUrlAsync(App.WhitelistFileUrlDnsBaseDomain);
                 
                 // Устанавливаем полученные URL с проверкой на null
                 // Setting the retrieved URLs with null check

@@ -29,7 +29,7 @@ namespace SoltaDex
         
         // Домен для получения DSN Sentry
         private const string SentryDsnDomain = "telemetry.game-portal.example";
-private const string GeoDnsDomain = "region.game-portal.example";
+        private const string GeoDnsDomain = "region.game-portal.example";
         private const string ProdEnvironment = "prod";
         private const string TestEnvironment = "test";
         
@@ -84,7 +84,7 @@ private const string GeoDnsDomain = "region.game-portal.example";
         private static string _urlHashesFileJson = null;
         private static string _urlWhitelistFileJson = null;
         
-        public static string SENTRY_DSN = "https://examplePublicKey@o0.ingest.sentry.io/0";
+        public static string SENTRY_DSN = FallbackSentryDsn;
         public static string LOG_FILE_NAME = "launcher.log";
         public static SentryUser SENTRY_USER = new SentryUser { IpAddress = "{{auto}}" };
         public static void SetSentryUser(string nickname)
@@ -271,8 +271,7 @@ private const string GeoDnsDomain = "region.game-portal.example";
 
         public static void LogsWriter(string text)
         {
-            DateTime now = DateTime.Now;
-            string timestamp = now.ToString("yyyy-MM-dd HH:mm:ss.fff");
+            string timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
             Console.WriteLine($"[{timestamp}] {text}");
             try
             {
@@ -293,18 +292,6 @@ private const string GeoDnsDomain = "region.game-portal.example";
             SentrySdk.Close();
             base.OnExit(e);
         }
-
-
-
-
-
-
-
-
-
-
-
-
 
         // Добавляем переменную для хранения определенного региона
         private static string _geoRegion = string.Empty;

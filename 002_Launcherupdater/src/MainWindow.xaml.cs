@@ -367,7 +367,7 @@ namespace Launcher_updater
             }
             catch (Exception ex) {
                 SentrySdk.CaptureException(ex);
-                App.LogsWriter("Ошибка в GetSettingsJsonAsync: " + "Не удалось обратиться к файлу настроек: " + ex);
+                App.LogsWriter("Ошибка в GetSettingsJsonAsync: Не удалось обратиться к файлу настроек: " + ex);
                 return null;
             }
         }
@@ -384,7 +384,7 @@ namespace Launcher_updater
             }
             catch (Exception ex) {
                 SentrySdk.CaptureException(ex);
-                App.LogsWriter("Ошибка в GetLatestVersionFromJson: " + "Не удалось обратиться к файлу настроек: " + ex);
+                App.LogsWriter("Ошибка в GetLatestVersionFromJson: Не удалось обратиться к файлу настроек: " + ex);
             }
 
             return null;
@@ -395,7 +395,6 @@ namespace Launcher_updater
             try
             {
                 string tempZipPath = GetTempZipPath();
-                Uri gitFileUri = new Uri(_urlLauncher);
 
                 App.LogsWriter($"Скачиваем архив во временную папку: {tempZipPath}");
 

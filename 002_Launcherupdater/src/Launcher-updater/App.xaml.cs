@@ -20,7 +20,7 @@ namespace Launcher_updater
     public partial class App : Application
     {
         private const string FallbackSentryDsn = "https://PUBLIC_KEY@o0.ingest.sentry.io/0";
-        public static string SENTRY_DSN = "https://PUBLIC_KEY@o0.ingest.sentry.io/0"; // Резервный DSN
+        public static string SENTRY_DSN = FallbackSentryDsn; // Резервный DSN
         private const string SentryDsnDomain = "sentry-dsn.launcher.example"; // Домен для DNS-записи с DSN
         public static string LOG_FILE_NAME = "updater.log";
         public static SentryUser SENTRY_USER = new SentryUser { IpAddress = "{{auto}}" };//Ip пользователя
@@ -102,11 +102,11 @@ namespace Launcher_updater
                 if (!string.IsNullOrEmpty(dsn))
                 {
                     SENTRY_DSN = dsn;
-                    LogsWriter($"Получен DSN для Sentry из DNS (sentry-dsn.launcher.example): {dsn}");
+                    LogsWriter($"Получен DSN для Sentry из DNS ({SentryDsnDomain}): {dsn}");
                 }
                 else
                 {
-                    LogsWriter("Не удалось получить DSN из DNS (sentry-dsn.launcher.example), используем резервный DSN: https://PUBLIC_KEY@o0.ingest.sentry.io/0");
+                    LogsWriter($"Не удалось получить DSN из DNS ({SentryDsnDomain}), используем резервный DSN: {FallbackSentryDsn}");
                 }
             }
             catch (Exception ex)
@@ -151,8 +151,7 @@ namespace Launcher_updater
         public static void LogsWriter(string text)
         {
             // Добавляем мс и timestamp
-            DateTime now = DateTime.Now;
-            string timestamp = now.ToString("yyyy-MM-dd HH:mm:ss.fff");
+            string timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
             Console.WriteLine($"[{timestamp}] {text}");
 
             // Сохранка в лог-файл

@@ -195,115 +195,115 @@ namespace SoltaDex
         }
 
         public static bool VerifyIntegrity(
-                                                            List<FileHash> savedFileHashes,
-                                                            List<FileHash> currentFileHashes,
-                                                            List<WhiteListFile> whiteListFiles,
-                                                            bool whiteList = true)
+            List<FileHash> savedFileHashes,
+            List<FileHash> currentFileHashes,
+            List<WhiteListFile> whiteListFiles,
+            bool whiteList = true)
+        {
+            try
             {
-                try
+                // Проверяем, что коллекции не равны null
+                if (savedFileHashes == null)
                 {
-                    // Проверяем, что коллекции не равны null
-                    if (savedFileHashes == null)
-                    {
-                        App.LogsWriter("Ошибка в VerifyIntegrity: отсутствуют хеши файлов с сервера");
-                        return false;
-                    }
-
-                    if (currentFileHashes == null)
-                    {
-                        App.LogsWriter("Ошибка в VerifyIntegrity: отсутствуют хеши локальных файлов");
-                        return false;
-                    }
-
-                    if (whiteListFiles == null)
-                    {
-                        App.LogsWriter("Ошибка в VerifyIntegrity: отсутствует белый список файлов");
-                        return false;
-                    }
-
-                    bool isVerify = true;
-
-                    if (savedFileHashes.Count > currentFileHashes.Count)
-                    {
-                        App.LogsWriter("Количество файлов не совпадает. Целостность нарушена.");
-                        isVerify = false;
-                    }
-
-                    // Список необходимых файлов
-                    foreach (var savedFileHash in savedFileHashes)
-                    {
-                        var currentFileHash = currentFileHashes.Find(fh => string.Equals(CleanPath(fh.FileName), CleanPath(savedFileHash.FileName), StringComparison.OrdinalIgnoreCase));
-                        var whiteListFile = whiteListFiles.Find(wl => string.Equals(CleanPath(wl.FileName), CleanPath(savedFileHash.FileName), StringComparison.OrdinalIgnoreCase));
-
-                        if (currentFileHash == null || currentFileHash.Hash != savedFileHash.Hash)
-                        {
-                            // Если проверка включена, проигнорируем неправильный хеш только в том случае, если он есть в белом списке
-                            if (!(whiteList && currentFileHash != null && currentFileHash.Hash != savedFileHash.Hash && whiteListFile != null))
-                            {
-                                if (!IsInsideGameFolder(savedFileHash.FileName))
-                                {
-                                    App.LogsWriter($"Файл '{savedFileHash.FileName}' пропущен: путь выходит за пределы папки игры.");
-                                    continue;
-                                }
-
-                                App.LogsWriter($"Файл '{savedFileHash.FileName}' не прошел проверку целостности.");
-
-                                // Формируем путь для загрузки в MainWindow
-                                string? fileDirectoryPath = Path.GetDirectoryName(savedFileHash.FileName);
-                                string urlPath;
-
-                                if (string.IsNullOrWhiteSpace(fileDirectoryPath))
-                                    urlPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "resources", "game");
-                                else
-                                    urlPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "resources", "game", fileDirectoryPath);
-                                MainWindow.fileUrls.TryAdd(savedFileHash.FileName, urlPath);
-
-                                isVerify = false;
-                            }
-                        }
-                    }
-
-                    // Проверка на лишние файлы
-                    foreach (var currentFileHash in currentFileHashes)
-                    {
-                        var savedFileHash = savedFileHashes.Find(fh => string.Equals(CleanPath(fh.FileName), CleanPath(currentFileHash.FileName), StringComparison.OrdinalIgnoreCase));
-                        var whiteListFile = whiteListFiles.Find(wl => string.Equals(CleanPath(wl.FileName), CleanPath(currentFileHash.FileName), StringComparison.OrdinalIgnoreCase));
-
-                        if (savedFileHash == null && whiteListFile == null)
-                        {
-                            // Проверяем, может ли файл лежать в папке с исключениями
-                            bool inNotDeleteFolder = Path.GetDirectoryName(currentFileHash.FileName)?.Split(Path.DirectorySeparatorChar).Contains("enbseries") ?? false;
-                            // ИЛИ если расширение файла в списке исключений
-                            bool isNotDeleted = NotDeleteExtensionFile.Contains(Path.GetExtension(currentFileHash.FileName).ToLower());
-                            
-                            if (!(inNotDeleteFolder || isNotDeleted))
-                            {
-                                App.LogsWriter($"Файл '{currentFileHash.FileName}' удален, т.к. его не было в списках.");
-
-                                // Безопасное удаление файла
-                                try
-                                {
-                                    string filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"resources\game", currentFileHash.FileName);
-                                    File.Delete(filePath);
-                                }
-                                catch (Exception ex)
-                                {
-                                    SentrySdk.CaptureException(ex);
-                                    App.LogsWriter($"Ошибка при удалении файла '{currentFileHash.FileName}': {ex.Message}");
-                                    // Мы не меняем isVerify = false здесь, т.к. это обычная ошибка удаления файла
-                                }
-                            }
-                        }
-                    }
-
-                    return isVerify;
-                }
-                catch (Exception ex)
-                {
-                    SentrySdk.CaptureException(ex);
-                    App.LogsWriter("Ошибка в VerifyIntegrity: " + ex);
+                    App.LogsWriter("Ошибка в VerifyIntegrity: отсутствуют хеши файлов с сервера");
                     return false;
                 }
+
+                if (currentFileHashes == null)
+                {
+                    App.LogsWriter("Ошибка в VerifyIntegrity: отсутствуют хеши локальных файлов");
+                    return false;
+                }
+
+                if (whiteListFiles == null)
+                {
+                    App.LogsWriter("Ошибка в VerifyIntegrity: отсутствует белый список файлов");
+                    return false;
+                }
+
+                bool isVerify = true;
+
+                if (savedFileHashes.Count > currentFileHashes.Count)
+                {
+                    App.LogsWriter("Количество файлов не совпадает. Целостность нарушена.");
+                    isVerify = false;
+                }
+
+                // Список необходимых файлов
+                foreach (var savedFileHash in savedFileHashes)
+                {
+                    var currentFileHash = currentFileHashes.Find(fh => string.Equals(CleanPath(fh.FileName), CleanPath(savedFileHash.FileName), StringComparison.OrdinalIgnoreCase));
+                    var whiteListFile = whiteListFiles.Find(wl => string.Equals(CleanPath(wl.FileName), CleanPath(savedFileHash.FileName), StringComparison.OrdinalIgnoreCase));
+
+                    if (currentFileHash == null || currentFileHash.Hash != savedFileHash.Hash)
+                    {
+                        // Если проверка включена, проигнорируем неправильный хеш только в том случае, если он есть в белом списке
+                        if (!(whiteList && currentFileHash != null && currentFileHash.Hash != savedFileHash.Hash && whiteListFile != null))
+                        {
+                            if (!IsInsideGameFolder(savedFileHash.FileName))
+                            {
+                                App.LogsWriter($"Файл '{savedFileHash.FileName}' пропущен: путь выходит за пределы папки игры.");
+                                continue;
+                            }
+
+                            App.LogsWriter($"Файл '{savedFileHash.FileName}' не прошел проверку целостности.");
+
+                            // Формируем путь для загрузки в MainWindow
+                            string? fileDirectoryPath = Path.GetDirectoryName(savedFileHash.FileName);
+                            string urlPath;
+
+                            if (string.IsNullOrWhiteSpace(fileDirectoryPath))
+                                urlPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "resources", "game");
+                            else
+                                urlPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "resources", "game", fileDirectoryPath);
+                            MainWindow.fileUrls.TryAdd(savedFileHash.FileName, urlPath);
+
+                            isVerify = false;
+                        }
+                    }
+                }
+
+                // Проверка на лишние файлы
+                foreach (var currentFileHash in currentFileHashes)
+                {
+                    var savedFileHash = savedFileHashes.Find(fh => string.Equals(CleanPath(fh.FileName), CleanPath(currentFileHash.FileName), StringComparison.OrdinalIgnoreCase));
+                    var whiteListFile = whiteListFiles.Find(wl => string.Equals(CleanPath(wl.FileName), CleanPath(currentFileHash.FileName), StringComparison.OrdinalIgnoreCase));
+
+                    if (savedFileHash == null && whiteListFile == null)
+                    {
+                        // Проверяем, может ли файл лежать в папке с исключениями
+                        bool inNotDeleteFolder = Path.GetDirectoryName(currentFileHash.FileName)?.Split(Path.DirectorySeparatorChar).Contains("enbseries") ?? false;
+                        // ИЛИ если расширение файла в списке исключений
+                        bool isNotDeleted = NotDeleteExtensionFile.Contains(Path.GetExtension(currentFileHash.FileName).ToLower());
+                        
+                        if (!(inNotDeleteFolder || isNotDeleted))
+                        {
+                            App.LogsWriter($"Файл '{currentFileHash.FileName}' удален, т.к. его не было в списках.");
+
+                            // Безопасное удаление файла
+                            try
+                            {
+                                string filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"resources\game", currentFileHash.FileName);
+                                File.Delete(filePath);
+                            }
+                            catch (Exception ex)
+                            {
+                                SentrySdk.CaptureException(ex);
+                                App.LogsWriter($"Ошибка при удалении файла '{currentFileHash.FileName}': {ex.Message}");
+                                // Мы не меняем isVerify = false здесь, т.к. это обычная ошибка удаления файла
+                            }
+                        }
+                    }
+                }
+
+                return isVerify;
+            }
+            catch (Exception ex)
+            {
+                SentrySdk.CaptureException(ex);
+                App.LogsWriter("Ошибка в VerifyIntegrity: " + ex);
+                return false;
+            }
         }
     }
 }

@@ -15,15 +15,13 @@ namespace SoltaDex
         
         private string[] PresetsGraphis = new string[] { "Стандартные", "Низкие", "Средние", "Высокие", "Пользовательские" };
         private string[] PresetsRadar = new string[] { "Круглый", "Квадратный" };
-            public MainWindow()
+        public MainWindow()
         {
             SentryHelper.ExecuteInSpan("launcher.initialization", "ui.load", span =>
             {
                 InitializeComponent(); // Инициализация основного компонента окна / Main window component initialization
                 
                 LoadNickname(); // Загрузка никнейма в окно / Loading the nickname into the window
-
-
 
                 // Обработчик события для обновления никнейма в реестре при потере фокуса в поле никнейма
                 // Event handler for updating the nickname in the registry when losing focus in the nickname field
